@@ -47,6 +47,18 @@ namespace Mosaic.Core {
             }
         }
         
+        public static string CacheForeign {
+            get {
+                return ResourceManager.GetString("CacheForeign", resourceCulture);
+            }
+        }
+        
+        public static string CacheOtherVersion {
+            get {
+                return ResourceManager.GetString("CacheOtherVersion", resourceCulture);
+            }
+        }
+        
         public static string Disclaimer {
             get {
                 return ResourceManager.GetString("Disclaimer", resourceCulture);
@@ -77,6 +89,18 @@ namespace Mosaic.Core {
             }
         }
         
+        public static string LibrarySummary {
+            get {
+                return ResourceManager.GetString("LibrarySummary", resourceCulture);
+            }
+        }
+        
+        public static string LibraryUnusable {
+            get {
+                return ResourceManager.GetString("LibraryUnusable", resourceCulture);
+            }
+        }
+        
         public static string OutOfRange {
             get {
                 return ResourceManager.GetString("OutOfRange", resourceCulture);
@@ -92,6 +116,12 @@ namespace Mosaic.Core {
         public static string ProjectUnreadable {
             get {
                 return ResourceManager.GetString("ProjectUnreadable", resourceCulture);
+            }
+        }
+        
+        public static string TargetOversized {
+            get {
+                return ResourceManager.GetString("TargetOversized", resourceCulture);
             }
         }
     }
