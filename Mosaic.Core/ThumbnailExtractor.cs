@@ -76,7 +76,8 @@ public static class ThumbnailExtractor
         if (shortSide is { } least && Math.Min(size.Width, size.Height) > least)
         {
             // JPEG decodes straight to an eighth, a quarter or a half when asked; other formats ignore it.
-            var scale = (float)least / Math.Min(size.Width, size.Height);
+            // Skia takes the nearest eighth, which may fall short, so the scale is rounded up to one.
+            var scale = (float)Math.Ceiling(8.0 * least / Math.Min(size.Width, size.Height)) / 8;
             size = codec.GetScaledDimensions(scale);
         }
 
