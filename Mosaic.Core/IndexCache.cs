@@ -40,21 +40,30 @@ public sealed class IndexCache : IDisposable
             Pooling = false,
         }.ToString());
         _reset = reset ? 1 : 0;
-        _connection.Open();
-        // The marks are written before WAL is switched on, so they stand in the main file's header
-        // from the start and IsMosaicCache can read them there even after a crash.
-        Execute($"""
-            PRAGMA application_id = {ApplicationId};
-            PRAGMA user_version = {SchemaVersion};
-            PRAGMA journal_mode = WAL;
-            PRAGMA synchronous = NORMAL;
-            CREATE TABLE IF NOT EXISTS tiles (
-                path TEXT NOT NULL, thumbnail_size INTEGER NOT NULL, aspect REAL NOT NULL,
-                length INTEGER NOT NULL, written INTEGER NOT NULL,
-                mean INTEGER NOT NULL, hash INTEGER NOT NULL,
-                width INTEGER NOT NULL, height INTEGER NOT NULL, rgba BLOB NOT NULL,
-                PRIMARY KEY (path, thumbnail_size, aspect));
-            """);
+        try
+        {
+            _connection.Open();
+            // The marks are written before WAL is switched on, so they stand in the main file's header
+            // from the start and IsMosaicCache can read them there even after a crash.
+            Execute($"""
+                PRAGMA application_id = {ApplicationId};
+                PRAGMA user_version = {SchemaVersion};
+                PRAGMA journal_mode = WAL;
+                PRAGMA synchronous = NORMAL;
+                CREATE TABLE IF NOT EXISTS tiles (
+                    path TEXT NOT NULL, thumbnail_size INTEGER NOT NULL, aspect REAL NOT NULL,
+                    length INTEGER NOT NULL, written INTEGER NOT NULL,
+                    mean INTEGER NOT NULL, hash INTEGER NOT NULL,
+                    width INTEGER NOT NULL, height INTEGER NOT NULL, rgba BLOB NOT NULL,
+                    PRIMARY KEY (path, thumbnail_size, aspect));
+                """);
+        }
+        catch
+        {
+            // A damaged file is deleted next, which an open handle would prevent on Windows.
+            _connection.Dispose();
+            throw;
+        }
     }
 
     /// <summary>Opens the cache at a path, replacing a file that is not one.</summary>
