@@ -77,9 +77,27 @@ namespace Mosaic.Core {
             }
         }
         
+        public static string ManyCellsFar {
+            get {
+                return ResourceManager.GetString("ManyCellsFar", resourceCulture);
+            }
+        }
+        
+        public static string OneTileDominates {
+            get {
+                return ResourceManager.GetString("OneTileDominates", resourceCulture);
+            }
+        }
+        
         public static string OutOfRange {
             get {
                 return ResourceManager.GetString("OutOfRange", resourceCulture);
+            }
+        }
+        
+        public static string PictureUnwritable {
+            get {
+                return ResourceManager.GetString("PictureUnwritable", resourceCulture);
             }
         }
         
@@ -92,6 +110,12 @@ namespace Mosaic.Core {
         public static string ProjectUnreadable {
             get {
                 return ResourceManager.GetString("ProjectUnreadable", resourceCulture);
+            }
+        }
+        
+        public static string RenderSummary {
+            get {
+                return ResourceManager.GetString("RenderSummary", resourceCulture);
             }
         }
     }
