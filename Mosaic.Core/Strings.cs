@@ -47,6 +47,18 @@ namespace Mosaic.Core {
             }
         }
         
+        public static string CacheForeign {
+            get {
+                return ResourceManager.GetString("CacheForeign", resourceCulture);
+            }
+        }
+        
+        public static string CacheOtherVersion {
+            get {
+                return ResourceManager.GetString("CacheOtherVersion", resourceCulture);
+            }
+        }
+        
         public static string Disclaimer {
             get {
                 return ResourceManager.GetString("Disclaimer", resourceCulture);
@@ -74,6 +86,18 @@ namespace Mosaic.Core {
         public static string ImageUnreadable {
             get {
                 return ResourceManager.GetString("ImageUnreadable", resourceCulture);
+            }
+        }
+        
+        public static string LibrarySummary {
+            get {
+                return ResourceManager.GetString("LibrarySummary", resourceCulture);
+            }
+        }
+        
+        public static string LibraryUnusable {
+            get {
+                return ResourceManager.GetString("LibraryUnusable", resourceCulture);
             }
         }
         
@@ -116,6 +140,12 @@ namespace Mosaic.Core {
         public static string RenderSummary {
             get {
                 return ResourceManager.GetString("RenderSummary", resourceCulture);
+            }
+        }
+        
+        public static string TargetOversized {
+            get {
+                return ResourceManager.GetString("TargetOversized", resourceCulture);
             }
         }
     }
