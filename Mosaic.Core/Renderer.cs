@@ -42,10 +42,12 @@ public sealed class DecodedTilePixels : ITilePixels
     {
         ArgumentNullException.ThrowIfNull(tile);
         ArgumentNullException.ThrowIfNull(set);
-        // The thumbnail size is the short edge; the long edge follows from the aspect.
-        var width = (int)Math.Round(set.ThumbnailSize * Math.Max(1, set.TileAspectRatio));
-        var height = (int)Math.Round(set.ThumbnailSize / Math.Min(1, set.TileAspectRatio));
-        using var decoded = ThumbnailExtractor.Decode(tile.SourcePath, Math.Max(width, height));
+        // Cut as the library cuts its tiles: the longer side is the thumbnail size.
+        var aspect = set.TileAspectRatio;
+        var (width, height) = aspect >= 1
+            ? (set.ThumbnailSize, Math.Max(1, (int)Math.Round(set.ThumbnailSize / aspect)))
+            : (Math.Max(1, (int)Math.Round(set.ThumbnailSize * aspect)), set.ThumbnailSize);
+        using var decoded = ThumbnailExtractor.Decode(tile.SourcePath, set.ThumbnailSize);
         using var cut = ThumbnailExtractor.Crop(decoded, set.TileAspectRatio, width, height);
         return new Thumbnail(width, height, cut.Bytes);
     }
