@@ -124,5 +124,23 @@ namespace Mosaic.Core {
                 return ResourceManager.GetString("TargetOversized", resourceCulture);
             }
         }
+        
+        public static string TextListShort {
+            get {
+                return ResourceManager.GetString("TextListShort", resourceCulture);
+            }
+        }
+        
+        public static string TextSummary {
+            get {
+                return ResourceManager.GetString("TextSummary", resourceCulture);
+            }
+        }
+        
+        public static string TextWordTooLong {
+            get {
+                return ResourceManager.GetString("TextWordTooLong", resourceCulture);
+            }
+        }
     }
 }
