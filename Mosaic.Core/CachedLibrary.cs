@@ -124,17 +124,9 @@ public static class CachedLibrary
     /// <summary>Cuts one photograph's tile and measures it.</summary>
     private static LibraryTile Index(string file, CacheSet set)
     {
-        var aspect = set.TileAspectRatio;
-        // The tile's longer side is the thumbnail size.
-        var (width, height) = aspect >= 1
-            ? (set.ThumbnailSize, Math.Max(1, (int)Math.Round(set.ThumbnailSize / aspect)))
-            : (Math.Max(1, (int)Math.Round(set.ThumbnailSize * aspect)), set.ThumbnailSize);
-        // A short side of the thumbnail size leaves the centre cut at least as large as the tile.
-        using var photo = ThumbnailExtractor.Decode(file, set.ThumbnailSize);
-        using var tile = ThumbnailExtractor.Crop(photo, aspect, width, height);
-        var rgba = tile.GetPixelSpan().ToArray();
-        return new LibraryTile(file, Mean(rgba), DifferenceHash(rgba, width, height),
-            new Thumbnail(width, height, rgba));
+        var thumbnail = ThumbnailExtractor.Cut(file, set);
+        return new LibraryTile(file, Mean(thumbnail.Rgba),
+            DifferenceHash(thumbnail.Rgba, thumbnail.Width, thumbnail.Height), thumbnail);
     }
 
     private static Rgb24 Mean(byte[] rgba)

@@ -42,14 +42,7 @@ public sealed class DecodedTilePixels : ITilePixels
     {
         ArgumentNullException.ThrowIfNull(tile);
         ArgumentNullException.ThrowIfNull(set);
-        // Cut as the library cuts its tiles: the longer side is the thumbnail size.
-        var aspect = set.TileAspectRatio;
-        var (width, height) = aspect >= 1
-            ? (set.ThumbnailSize, Math.Max(1, (int)Math.Round(set.ThumbnailSize / aspect)))
-            : (Math.Max(1, (int)Math.Round(set.ThumbnailSize * aspect)), set.ThumbnailSize);
-        using var decoded = ThumbnailExtractor.Decode(tile.SourcePath, set.ThumbnailSize);
-        using var cut = ThumbnailExtractor.Crop(decoded, set.TileAspectRatio, width, height);
-        return new Thumbnail(width, height, cut.Bytes);
+        return ThumbnailExtractor.Cut(tile.SourcePath, set);
     }
 }
 

@@ -93,6 +93,19 @@ public static class ThumbnailExtractor
         return Upright(Opaque(decoded), codec.EncodedOrigin);
     }
 
+    /// <summary>A photograph's tile: its centre cut to the set's aspect, the longer side the thumbnail size.</summary>
+    internal static Thumbnail Cut(string path, CacheSet set)
+    {
+        var aspect = set.TileAspectRatio;
+        var (width, height) = aspect >= 1
+            ? (set.ThumbnailSize, Math.Max(1, (int)Math.Round(set.ThumbnailSize / aspect)))
+            : (Math.Max(1, (int)Math.Round(set.ThumbnailSize * aspect)), set.ThumbnailSize);
+        // A short side of the thumbnail size leaves the centre cut at least as large as the tile.
+        using var photo = Decode(path, set.ThumbnailSize);
+        using var tile = Crop(photo, aspect, width, height);
+        return new Thumbnail(width, height, tile.Bytes);
+    }
+
     /// <summary>Cuts the centre of a picture to an aspect ratio and scales it to a size.</summary>
     internal static SKBitmap Crop(SKBitmap source, double aspect, int width, int height)
     {
