@@ -26,7 +26,7 @@ public sealed partial class MosaicViewModel : ObservableObject, IDisposable
     public bool CanExport => Outcome is not null && _export is null;
 
     // The library handle, shared with the session.
-    private readonly IndexCache _cache;
+    private readonly IndexCache? _cache;
 
     // The project last loaded from disk, for the settings that have no panel of their own yet.  Everything
     // the panels do not cover stays here, untouched, and is carried into the project on save.
@@ -36,7 +36,7 @@ public sealed partial class MosaicViewModel : ObservableObject, IDisposable
     // Why the cache could not be opened, or null when it could.  Decided once, in the constructor.
     private readonly string? _cacheUnavailable;
 
-    public MosaicViewModel(IndexCache cache)
+    public MosaicViewModel(IndexCache? cache)
     {
         _cache = cache;
         _session = new MosaicSession(cache, 1200, null);
@@ -45,26 +45,26 @@ public sealed partial class MosaicViewModel : ObservableObject, IDisposable
 
     public MosaicViewModel(CacheOpening opening)
         : this(opening.Cache)
-        => _cacheUnavailable = opening.Outcome == CacheOpenOutcome.Unusable ? opening.Reason ?? string.Empty : null;
+        => _cacheUnavailable = opening.Outcome == CacheOpenOutcome.Unavailable ? opening.Reason ?? string.Empty : null;
 
     // The tile-text controls read one choice but bind a checkbox each.  The setters are the whole
     // mapping from box to mode.
     public bool TextNever
     {
-        get => TextMode == TextTileMode.None;
-        set => SetTextMode(value, TextTileMode.None);
+        get => TextMode == TextTileMode.Off;
+        set => SetTextMode(value, TextTileMode.Off);
     }
 
     public bool TextInGaps
     {
-        get => TextMode == TextTileMode.SpecialForm;
-        set => SetTextMode(value, TextTileMode.SpecialForm);
+        get => TextMode == TextTileMode.GapFillLast;
+        set => SetTextMode(value, TextTileMode.GapFillLast);
     }
 
     public bool TextWhereverTheyHelp
     {
-        get => TextMode == TextTileMode.WordListScale;
-        set => SetTextMode(value, TextTileMode.WordListScale);
+        get => TextMode == TextTileMode.QuotaSpread;
+        set => SetTextMode(value, TextTileMode.QuotaSpread);
     }
 
     /// <summary>The project as the panels describe it, ready to save or to hand the session.</summary>
@@ -77,7 +77,7 @@ public sealed partial class MosaicViewModel : ObservableObject, IDisposable
         Grid = _baseline.Grid with
         {
             // The panels describe a uniform grid, TilesAcross wide.
-            DensityMode = GridDensityMode.UniformGrid,
+            DensityMode = GridDensityMode.TilesAcrossWidth,
             TilesAcross = TilesAcross
         },
         Matching = _baseline.Matching with
@@ -91,7 +91,7 @@ public sealed partial class MosaicViewModel : ObservableObject, IDisposable
         {
             ColorCorrectionBlend = ColorCorrectionBlend,
             LongestEdgePixels = LongestEdgePixels,
-            SizeMode = PrintSize ? OutputSizeMode.PrintDimensions : OutputSizeMode.LongestEdgePixels,
+            SizeMode = PrintSize ? OutputSizeMode.PhysicalInches : OutputSizeMode.PixelEdge,
             LongestEdgeInches = LongestEdgeInches,
             Dpi = Dpi,
             ExportManifest = ExportManifest
@@ -138,7 +138,7 @@ public sealed partial class MosaicViewModel : ObservableObject, IDisposable
     [ObservablePropertyAttribute] private double _localReuseWeight = 25;
     [ObservablePropertyAttribute] private bool _collapseNearDuplicates;
     [ObservablePropertyAttribute] private int _seed;
-    [ObservablePropertyAttribute] private TextTileMode _textMode = TextTileMode.None;
+    [ObservablePropertyAttribute] private TextTileMode _textMode = TextTileMode.Off;
     [ObservablePropertyAttribute] private string _words = string.Empty;
     [ObservablePropertyAttribute] private WriteableBitmap? _preview;
 
@@ -284,7 +284,7 @@ public sealed partial class MosaicViewModel : ObservableObject, IDisposable
         ArgumentNullException.ThrowIfNull(project);
 
         // A width-driven grid is shown as the column count its shape yields for the target.
-        var columns = project.Grid.DensityMode == GridDensityMode.WidthDrivenGrid
+        var columns = project.Grid.DensityMode == GridDensityMode.ApproximateTileCount
                       && Identify(project.TargetImagePath) is { } dims
             ? GridBuilder.ShapeFor(dims, project.Grid, project.Library.TileAspectRatio).Columns
             : project.Grid.TilesAcross;
@@ -309,7 +309,7 @@ public sealed partial class MosaicViewModel : ObservableObject, IDisposable
             Seed = project.Seed;
             TilesAcross = columns;
             LongestEdgePixels = project.Render.LongestEdgePixels;
-            PrintSize = project.Render.SizeMode == OutputSizeMode.PrintDimensions;
+            PrintSize = project.Render.SizeMode == OutputSizeMode.PhysicalInches;
             LongestEdgeInches = project.Render.LongestEdgeInches;
             Dpi = project.Render.Dpi;
             ExportManifest = project.Render.ExportManifest;
@@ -538,7 +538,7 @@ public sealed partial class MosaicViewModel : ObservableObject, IDisposable
             outcome.Elapsed.TotalSeconds);
 
         // Only a fresh run says where its library came from.
-        if (outcome.From != Origin.Fresh)
+        if (outcome.From != PipelineStage.Library)
         {
             return (summary, severity);
         }

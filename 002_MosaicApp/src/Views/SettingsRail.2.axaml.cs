@@ -92,32 +92,32 @@ public sealed partial class SettingsRail : UserControl
         var sizeMode = new StackPanel { Orientation = Orientation.Horizontal };
         // Both buttons share one group and bind to UsePrintSize and its negation, so checking one
         // clears the other and sets the flag.
-        sizeMode.Children.Add(Segment(segment, "SizeMode", "!UsePrintSize", Strings.SizePixels, false));
-        sizeMode.Children.Add(Segment(segment, "SizeMode", "UsePrintSize", Strings.SizePrint, true));
+        sizeMode.Children.Add(Segment(segment, "SizeMode", "!PrintSize", Strings.SizePixels, false));
+        sizeMode.Children.Add(Segment(segment, "SizeMode", "PrintSize", Strings.SizePrint, true));
         section.Children.Add(sizeMode);
 
         var pixels = new StackPanel { Spacing = 12 };
         // The pixel and print panels bind to opposite values of the same flag, so exactly one is
         // visible.
-        pixels.Bind(Visual.IsVisibleProperty, new Binding("!UsePrintSize"));
+        pixels.Bind(Visual.IsVisibleProperty, new Binding("!PrintSize"));
         pixels.Children.Add(ValueRow(Strings.LongestEdge, "LongestEdgePixels", null));
         pixels.Children.Add(RangeSlider(names, "LongestEdgePixels", "LongestEdgePixelsRange", "LongestEdgePixels", 100));
         section.Children.Add(pixels);
 
         var print = new StackPanel { Spacing = 12 };
-        print.Bind(Visual.IsVisibleProperty, new Binding("UsePrintSize"));
+        print.Bind(Visual.IsVisibleProperty, new Binding("PrintSize"));
         print.Children.Add(ValueRow(Strings.LongestEdgeInches, "LongestEdgeInches", "{0:F1}"));
         print.Children.Add(RangeSlider(names, "LongestEdgeInches", "LongestEdgeInchesRange", "LongestEdgeInches", 0.5));
         print.Children.Add(ValueRow(Strings.ResolutionDpi, "Dpi", "{0:F0}"));
         print.Children.Add(RangeSlider(names, "Dpi", "DpiRange", "Dpi", 1));
         section.Children.Add(print);
 
-        section.Children.Add(Toggle("WriteManifest", Strings.WriteManifest));
+        section.Children.Add(Toggle("ExportManifest", Strings.WriteManifest));
 
         var summary = new TextBlock();
         summary.Classes.Add("caption");
         summary.Classes.Add("numeric");
-        summary.Bind(TextBlock.TextProperty, new Binding("OutputSummary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("ResolutionEstimate"));
         BindResource(summary, TextBlock.ForegroundProperty, "RailInkMuted");
         section.Children.Add(summary);
 
@@ -146,7 +146,7 @@ public sealed partial class SettingsRail : UserControl
         section.Children.Add(ValueRow(Strings.AvoidRepeats, "LocalReuseWeight", "{0:F1}"));
         section.Children.Add(RangeSlider(names, "LocalReuseWeight", "LocalReuseWeightRange", "LocalReuseWeight", null));
 
-        section.Children.Add(Toggle("CollapseDuplicates", Strings.CollapseDuplicates));
+        section.Children.Add(Toggle("CollapseNearDuplicates", Strings.CollapseDuplicates));
 
         return section;
     }
@@ -160,14 +160,14 @@ public sealed partial class SettingsRail : UserControl
         var textMode = new StackPanel { Orientation = Orientation.Horizontal };
         // The group makes the three text modes exclusive, and each button binds to its own
         // view-model flag.
-        textMode.Children.Add(Segment(segment, "TextMode", "TextModeNever", Strings.TextNever, false));
-        textMode.Children.Add(Segment(segment, "TextMode", "TextModeInGaps", Strings.TextInGaps, true));
-        textMode.Children.Add(Segment(segment, "TextMode", "TextModeWherever", Strings.TextWhereverHelpful, true));
+        textMode.Children.Add(Segment(segment, "TextMode", "TextNever", Strings.TextNever, false));
+        textMode.Children.Add(Segment(segment, "TextMode", "TextInGaps", Strings.TextInGaps, true));
+        textMode.Children.Add(Segment(segment, "TextMode", "TextWhereverTheyHelp", Strings.TextWhereverHelpful, true));
         section.Children.Add(textMode);
 
         var words = new StackPanel { Spacing = 4 };
         // The word list and import button are hidden while the Never mode is checked.
-        words.Bind(Visual.IsVisibleProperty, new Binding("!TextModeNever"));
+        words.Bind(Visual.IsVisibleProperty, new Binding("!TextNever"));
         words.Children.Add(Caption(Strings.WordList));
 
         var wordBox = new TextBox { Name = "Words" };
@@ -177,10 +177,10 @@ public sealed partial class SettingsRail : UserControl
         wordBox.MinHeight = 84;
         wordBox.TextWrapping = TextWrapping.Wrap;
         wordBox.VerticalContentAlignment = VerticalAlignment.Top;
-        wordBox.Watermark = Strings.WordListHint;
+        wordBox.PlaceholderText = Strings.WordListHint;
         words.Children.Add(wordBox);
 
-        words.Children.Add(WarningRow("WordsWarning"));
+        words.Children.Add(WarningRow("WordListNote"));
 
         var import = new Button { Name = "ImportWords" };
         names.Register("ImportWords", import);
@@ -234,7 +234,7 @@ public sealed partial class SettingsRail : UserControl
         var box = new TextBox();
         Grid.SetColumn(box, 0);
         box.Bind(TextBox.TextProperty, new Binding(path));
-        box.Watermark = watermark;
+        box.PlaceholderText = watermark;
         row.Children.Add(box);
 
         var button = new Button();
@@ -338,80 +338,5 @@ public sealed partial class SettingsRail : UserControl
         toggle.Bind(ToggleButton.IsCheckedProperty, new Binding(path));
         toggle.Content = content;
         return toggle;
-    }
-
-    private async void OnBrowseTarget(object? sender, RoutedEventArgs e)
-    {
-        // Without a storage provider or a view model of the base type, no picker is shown.
-        if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } provider
-            || this.DataContext is not ViewModelBase { } vm)
-            return;
-        // ImageAll comes first so the picker opens with every image type allowed.
-        FilePickerFileType[] img =
-        [
-            FilePickerFileTypes.ImageAll,
-            FilePickerFileTypes.Jpeg,
-            FilePickerFileTypes.Png,
-            FilePickerFileTypes.Bitmap,
-            FilePickerFileTypes.Tiff,
-            FilePickerFileTypes.Gif,
-            FilePickerFileTypes.Webp
-        ];
-        // A cancelled picker returns no files, so file is null.
-        IStorageFile? file = (await provider.OpenFilePickerAsync(new FilePickerOpenOptions
-        {
-            Title = "Select target photograph",
-            AllowMultiple = false,
-            FileTypeFilter = img
-        })).FirstOrDefault();
-
-        // The property is looked up by name on the runtime type. A view model without TargetPath
-        // leaves the value unchanged even though the picker was shown.
-        if (vm.GetType().GetProperty(nameof(ReconstructViewModel.TargetPath)) is not { } prop)
-            return;
-
-        // A cancelled pick or a file with no local path sets nothing.
-        if (file?.TryGetLocalPath() is { } filePath)
-            prop.SetValue(vm, filePath);
-    }
-
-    private async void OnBrowseLibrary(object? sender, RoutedEventArgs e)
-    {
-        if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } provider
-            || this.DataContext is not ViewModelBase { } vm)
-            return;
-
-        IReadOnlyList<IStorageFolder> folders = await provider.OpenFolderPickerAsync(new FolderPickerOpenOptions
-        {
-            Title = "Select photograph folder",
-            AllowMultiple = false
-        });
-
-        // As with the target, a view model without LibraryPath ignores the chosen folder.
-        if (vm.GetType().GetProperty(nameof(ReconstructViewModel.LibraryPath)) is not { } prop)
-            return;
-
-        // Only the first folder is used. A cancelled pick gives an empty list, and a non-local
-        // folder gives no path, so nothing is set.
-        if (folders.Count > 0 && folders[0] is { } folder && folder.TryGetLocalPath() is { } dirPath)
-            prop.SetValue(vm, dirPath);
-    }
-
-    /// <summary>Imports the clipboard text as the word list.</summary>
-    private async void OnImportWords(object? sender, RoutedEventArgs e)
-    {
-        // Unlike the browse handlers, this needs the concrete ReconstructViewModel, because it
-        // assigns Words directly.
-        if (this.DataContext is not ReconstructViewModel vm
-            || TopLevel.GetTopLevel(this)?.Clipboard is not { } clipboard)
-            return;
-        string? text = await clipboard.GetTextAsync();
-        // Empty or whitespace-only clipboard text leaves the current word list unchanged instead
-        // of clearing it.
-        if (string.IsNullOrWhiteSpace(text))
-            return;
-        // Surrounding whitespace is trimmed, and the inner line breaks are kept as the list
-        // separators.
-        vm.Words = text.Trim();
     }
 }

@@ -46,7 +46,7 @@ public sealed partial class StatusStrip : UserControl
     private void Refresh(MosaicViewModel model)
     {
         var severity = model.StatusSeverity;
-        Mark.IsVisible = severity is not Severity.Neutral;
+        Mark.IsVisible = severity is not Severity.None;
         Mark.Data = Mosaic.App.Theme.Marks.For(severity);
         Mark.Stroke = Mosaic.App.Theme.Marks.Ink(severity, Side.Canvas);
 

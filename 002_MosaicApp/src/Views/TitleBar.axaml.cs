@@ -63,8 +63,8 @@ public sealed partial class TitleBar : UserControl
     {
         if (Model is not { } model) return;
 
-        var path = await Save(Strings.SaveProject, ProjectFiles, MosaicProject.Extension);
-        if (path is not null) model.SaveTo(path);
+        var path = await Save(Strings.SaveProject, ProjectFiles, ProjectFile.Extension);
+        if (path is not null) model.Save(path);
     }
 
     private async void OnExport(object? sender, RoutedEventArgs e)
