@@ -46,7 +46,7 @@ public sealed partial class TitleBar : UserControl
         // drag anywhere on it moves the window. A press that starts on a button stays
         // with the button.
         var pressed = e.GetCurrentPoint(this).Properties.IsLeftButtonPressed;
-        if (pressed && e.Source is not Button && VisualRoot is Window window)
+        if (pressed && e.Source is not Button && TopLevel.GetTopLevel(this) is Window window)
         {
             window.BeginMoveDrag(e);
         }
@@ -142,7 +142,7 @@ public sealed partial class TitleBar : UserControl
     /// The window buttons and About assume the bar sits inside a Window, and they throw rather than
     /// act on another root.
     /// </summary>
-    private Window Window() => VisualRoot as Window
+    private Window Window() => TopLevel.GetTopLevel(this) as Window
         ?? throw new InvalidOperationException("The title bar is not in a window.");
 
     /// <summary>The project file type, for open and save alike.</summary>
