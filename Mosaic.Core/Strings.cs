@@ -101,9 +101,27 @@ namespace Mosaic.Core {
             }
         }
         
+        public static string ManyCellsFar {
+            get {
+                return ResourceManager.GetString("ManyCellsFar", resourceCulture);
+            }
+        }
+        
+        public static string OneTileDominates {
+            get {
+                return ResourceManager.GetString("OneTileDominates", resourceCulture);
+            }
+        }
+        
         public static string OutOfRange {
             get {
                 return ResourceManager.GetString("OutOfRange", resourceCulture);
+            }
+        }
+        
+        public static string PictureUnwritable {
+            get {
+                return ResourceManager.GetString("PictureUnwritable", resourceCulture);
             }
         }
         
@@ -119,9 +137,33 @@ namespace Mosaic.Core {
             }
         }
         
+        public static string RenderSummary {
+            get {
+                return ResourceManager.GetString("RenderSummary", resourceCulture);
+            }
+        }
+        
         public static string TargetOversized {
             get {
                 return ResourceManager.GetString("TargetOversized", resourceCulture);
+            }
+        }
+        
+        public static string TextListShort {
+            get {
+                return ResourceManager.GetString("TextListShort", resourceCulture);
+            }
+        }
+        
+        public static string TextSummary {
+            get {
+                return ResourceManager.GetString("TextSummary", resourceCulture);
+            }
+        }
+        
+        public static string TextWordTooLong {
+            get {
+                return ResourceManager.GetString("TextWordTooLong", resourceCulture);
             }
         }
     }
