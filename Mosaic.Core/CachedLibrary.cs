@@ -66,10 +66,13 @@ public static class CachedLibrary
         var files = folder is null || !Directory.Exists(folder)
             ? []
             : Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = true })
+                // Checked file by file, so a folder too large to walk (the app asks as a path is typed) can be stopped.
+                .TakeWhile(_ => !cancellationToken.IsCancellationRequested)
                 .Where(file => Extensions.Contains(Path.GetExtension(file)))
                 .Order(StringComparer.Ordinal)
                 .ToArray();
 
+        cancellationToken.ThrowIfCancellationRequested();
         var tiles = new LibraryTile?[files.Length];
         int processed = 0, indexed = 0, fromCache = 0, skipped = 0, undersized = 0;
         Parallel.For(0, files.Length, new ParallelOptions
