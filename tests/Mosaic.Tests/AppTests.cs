@@ -80,13 +80,15 @@ public sealed class AppTests : IDisposable
     [AvaloniaFact]
     public async Task RefreshShowsTheMosaicAndASettingChangeRerunsOnlyTheStagesAfterIt()
     {
+        // The first start fills the cache; the runs its setters queue may each have stored a few photographs.
+        using (var first = Model()) await first.RefreshAsync();
         using var model = Model();
         await model.RefreshAsync();
 
         var outcome = Assert.IsType<PreviewOutcome>(model.Outcome);
         Assert.Equal(PipelineStage.Library, outcome.From);
-        // A first run says where the library came from: a new cache, so every photograph was read.
-        Assert.EndsWith(App.Strings.LibraryIndexed, model.Status);
+        // A fresh run says where the library came from: the next start reads every photograph from the cache.
+        Assert.EndsWith(App.Strings.LibraryFromCache, model.Status);
         var preview = Assert.IsType<Avalonia.Media.Imaging.WriteableBitmap>(model.Preview);
         Assert.Equal(new PixelSize(outcome.Image.Width, outcome.Image.Height), preview.PixelSize);
         using (var pixels = preview.Lock())
