@@ -110,7 +110,7 @@ public sealed class TargetAnalysis
         var dimensions = ThumbnailExtractor.Identify(target);
         var shape = GridBuilder.ShapeFor(dimensions, project.Grid, project.Library.TileAspectRatio);
         var source = project.UseTargetProxy && proxyFolder is not null && TargetLimits.Oversized(dimensions) is not null
-            ? TargetProxy.Ensure(target, proxyFolder, cancellationToken)
+            ? TargetProxy.Ensure(target, dimensions, proxyFolder, cancellationToken)
             : target;
         cancellationToken.ThrowIfCancellationRequested();
 

@@ -25,8 +25,9 @@ public static class TargetProxy
     // Every proxy's name starts so, which lets Delete take them and nothing else in the folder.
     private const string Prefix = "target-proxy-";
 
-    /// <summary>The proxy of a target in a folder, made when missing or out of date; its path.</summary>
-    internal static string Ensure(string targetPath, string folder, CancellationToken cancellationToken)
+    /// <summary>The proxy of a target, of the size Identify read, in a folder, made when missing or out of date; its path.</summary>
+    internal static string Ensure(string targetPath, ImageDimensions dimensions, string folder,
+        CancellationToken cancellationToken)
     {
         // The name carries the target's path, size and time, so a changed target gets a new proxy.
         var target = new FileInfo(targetPath);
@@ -38,7 +39,6 @@ public static class TargetProxy
             return path;
         }
 
-        var dimensions = ThumbnailExtractor.Identify(targetPath);
         var scale = Math.Min(1, Math.Sqrt(TargetLimits.MaximumMegapixels * 1_000_000.0 / dimensions.PixelCount));
         using var decoded = ThumbnailExtractor.Decode(targetPath,
             (int)Math.Ceiling(Math.Min(dimensions.Width, dimensions.Height) * scale));
