@@ -135,16 +135,8 @@ public static class CachedLibrary
     private static Rgb24 Mean(byte[] rgba)
     {
         long r = 0, g = 0, b = 0;
-        for (var i = 0; i < rgba.Length; i += 4)
-        {
-            r += rgba[i];
-            g += rgba[i + 1];
-            b += rgba[i + 2];
-        }
-
-        var count = rgba.Length / 4;
-        return new Rgb24((byte)((r + count / 2) / count), (byte)((g + count / 2) / count),
-            (byte)((b + count / 2) / count));
+        Rgb24.Sum(rgba, ref r, ref g, ref b);
+        return Rgb24.Mean(r, g, b, rgba.Length / 4);
     }
 
     /// <summary>

@@ -5,6 +5,21 @@ public readonly record struct Rgb24(byte R, byte G, byte B)
 {
     /// <summary>The colour in CIE L*a*b* (D65).</summary>
     public Lab ToLab() => Lab.FromRgb(this);
+
+    /// <summary>Adds each channel of a run of RGBA pixels to its sum.</summary>
+    internal static void Sum(ReadOnlySpan<byte> rgba, ref long r, ref long g, ref long b)
+    {
+        for (var i = 0; i < rgba.Length; i += 4)
+        {
+            r += rgba[i];
+            g += rgba[i + 1];
+            b += rgba[i + 2];
+        }
+    }
+
+    /// <summary>The mean colour of <paramref name="count"/> pixels from their channel sums, rounded.</summary>
+    internal static Rgb24 Mean(long r, long g, long b, long count)
+        => new((byte)((r + count / 2) / count), (byte)((g + count / 2) / count), (byte)((b + count / 2) / count));
 }
 
 /// <summary>A colour in CIE L*a*b* under the D65 white point.</summary>

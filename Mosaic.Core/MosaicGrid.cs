@@ -159,23 +159,13 @@ public sealed class TargetAnalysis
                 long r = 0, g = 0, b = 0;
                 for (var y = top; y < bottom; y++)
                 {
-                    var line = pixels.Slice(y * stride + left * 4, (right - left) * 4);
-                    for (var x = 0; x < line.Length; x += 4)
-                    {
-                        r += line[x];
-                        g += line[x + 1];
-                        b += line[x + 2];
-                    }
+                    Rgb24.Sum(pixels.Slice(y * stride + left * 4, (right - left) * 4), ref r, ref g, ref b);
                 }
 
-                long count = (long)(right - left) * (bottom - top);
-                colors[row * shape.Columns + column] =
-                    new Rgb24(Mean(r, count), Mean(g, count), Mean(b, count));
+                colors[row * shape.Columns + column] = Rgb24.Mean(r, g, b, (long)(right - left) * (bottom - top));
             }
         }
 
         return colors;
     }
-
-    private static byte Mean(long sum, long count) => (byte)((sum + count / 2) / count);
 }
