@@ -25,6 +25,9 @@ public sealed class TextPlan
 
     internal int CellCount { get; init; }
 
+    /// <summary>Gets each word's ink bounds at a text size of one pixel, as planning measured them.</summary>
+    internal IReadOnlyDictionary<string, SKRect> Bounds { get; init; } = new Dictionary<string, SKRect>();
+
     /// <summary>The word of a cell, or <c>null</c> when it has none.</summary>
     public string? WordAt(int cell) => Find(cell)?.Word;
 
@@ -51,7 +54,7 @@ public sealed class TextPlan
             IsAntialias = true,
         };
         using var font = SkiaGlyphMetrics.NewFont(Typeface);
-        var unit = SkiaGlyphMetrics.Measure(font, text.Word);
+        var unit = Bounds[text.Word];
         font.Size = TextTilePlanner.FittedSize(unit, text.RotationDegrees, rectangle.Width, rectangle.Height);
 
         canvas.DrawRect(rectangle, fill);
@@ -87,17 +90,15 @@ public sealed class SkiaGlyphMetrics : IDisposable
     internal SKTypeface Typeface { get; }
 
     /// <summary>The ink bounds of a word at a text size of one pixel.</summary>
-    internal SKRect Measure(string word) => Measure(_font, word);
+    internal SKRect Measure(string word)
+    {
+        _font.MeasureText(word, out var bounds);
+        var scale = 1 / _font.Size;
+        return new SKRect(bounds.Left * scale, bounds.Top * scale, bounds.Right * scale, bounds.Bottom * scale);
+    }
 
     internal static SKFont NewFont(SKTypeface typeface)
         => new(typeface, ReferenceSize) { Subpixel = true, Edging = SKFontEdging.Antialias };
-
-    internal static SKRect Measure(SKFont font, string word)
-    {
-        font.MeasureText(word, out var bounds);
-        var scale = 1 / font.Size;
-        return new SKRect(bounds.Left * scale, bounds.Top * scale, bounds.Right * scale, bounds.Bottom * scale);
-    }
 
     /// <remarks>
     /// Skia's font manager hands one shared typeface to everyone who asks for a family (the app's
@@ -202,6 +203,7 @@ public static class TextTilePlanner
         return new TextPlan
         {
             Cells = cells, Warnings = warnings, Mode = settings.Mode, CellCount = grid.CellCount, Typeface = metrics.Typeface,
+            Bounds = bounds,
         };
     }
 
