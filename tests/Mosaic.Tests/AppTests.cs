@@ -110,6 +110,9 @@ public sealed class AppTests : IDisposable
     {
         using var model = Model();
         await model.RefreshAsync();
+        // Ticked after the preview ran, the manifest is the only change the export must still see.
+        model.ExportManifest = true;
+        await model.RefreshAsync();
 
         var result = await model.ExportAsync(In("out.jpg"));
 
@@ -118,6 +121,7 @@ public sealed class AppTests : IDisposable
         using var written = SKBitmap.Decode(In("out.jpg"));
         Assert.Equal(result.Size, new ImageDimensions(written.Width, written.Height));
         Assert.Equal(400, Math.Max(written.Width, written.Height));
+        Assert.True(File.Exists(In("out.manifest.csv")));
     }
 
     [AvaloniaFact]

@@ -307,7 +307,8 @@ public sealed class MosaicSession : IDisposable
     {
         // The tile aspect ratio is repeated here because the composite draws tiles at that shape;
         // without it a ratio change that left the grid key equal would reuse a stale image.
-        var key = (_matchVersion, _textVersion, project.Render.ColorCorrectionBlend, project.Library.TileAspectRatio);
+        // The render settings are held whole because Export renders with the outcome's own.
+        var key = (_matchVersion, _textVersion, project.Render, project.Library.TileAspectRatio);
 
         // Nothing this stage is a function of has changed, so the answer it
         // gave is still the answer.
