@@ -44,8 +44,10 @@ public sealed class AppTests : IDisposable
     }
 
     /// <summary>The headless platform the [AvaloniaFact]s run on, with the app's own resources and styles.</summary>
+    /// <remarks>Drawn with Skia, since the stub drawing's bitmaps hand each lock fresh memory.</remarks>
     public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        => AppBuilder.Configure<App.App>().UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
