@@ -21,7 +21,11 @@ public sealed class App : Application
         Palette.Install(Resources);
         // Last-resort net: a misbehaving component's event handler must never take
         // the app down. Anything that reaches this is a bug — the log says so.
-        Avalonia.Threading.Dispatcher.UIThread.UnhandledException += (_, e) => Trace.WriteLine(e.Exception);
+        Avalonia.Threading.Dispatcher.UIThread.UnhandledException += (_, e) =>
+        {
+            Trace.WriteLine(e.Exception);
+            e.Handled = true;
+        };
     }
 
     public override void OnFrameworkInitializationCompleted()

@@ -76,6 +76,10 @@ public sealed class AppTests : IDisposable
 
         Assert.Same(App.App.Start(acceptance, Open), opened[^1]);
         Assert.Equal(2, opened.Count);
+
+        // A handler that throws is logged and the app goes on.
+        Dispatcher.UIThread.Post(() => throw new InvalidOperationException("a faulty handler"));
+        Dispatcher.UIThread.RunJobs();
         opened.ForEach(window => window.Close());
     }
 

@@ -176,9 +176,8 @@ public sealed partial class MosaicViewModel : ObservableObject, IDisposable
 
         if (string.IsNullOrWhiteSpace(project.TargetImagePath) || string.IsNullOrWhiteSpace(project.Library.FolderPath))
         {
-            // A whitespace-only target still counts as chosen here, so a whitespace target with no
-            // library asks for the library.
-            Report(project.TargetImagePath is null ? Strings.ChooseTarget : Strings.ChooseLibrary,
+            // The target is asked for first, then the library.
+            Report(string.IsNullOrWhiteSpace(project.TargetImagePath) ? Strings.ChooseTarget : Strings.ChooseLibrary,
                 Severity.None);
             return;
         }
