@@ -39,7 +39,7 @@ public sealed partial class MosaicViewModel : ObservableObject, IDisposable
     public MosaicViewModel(IndexCache? cache)
     {
         _cache = cache;
-        _session = new MosaicSession(cache, 1200, null);
+        _session = new MosaicSession(cache, MosaicSession.DefaultPreviewLongestEdge, null);
         _scheduler = new SessionScheduler(_session);
     }
 
@@ -125,35 +125,35 @@ public sealed partial class MosaicViewModel : ObservableObject, IDisposable
     public SliderRange GlobalReuseWeightRange { get; } = new(0, 20);
     public SliderRange LocalReuseWeightRange { get; } = new(0, 60);
 
-    [ObservablePropertyAttribute] private string? _targetPath;
-    [ObservablePropertyAttribute] private string? _libraryPath;
-    [ObservablePropertyAttribute] private int _tilesAcross = 60;
-    [ObservablePropertyAttribute] private int _longestEdgePixels = 4000;
-    [ObservablePropertyAttribute] private bool _printSize;
-    [ObservablePropertyAttribute] private double _longestEdgeInches = 12;
-    [ObservablePropertyAttribute] private double _dpi = 300;
-    [ObservablePropertyAttribute] private bool _exportManifest;
-    [ObservablePropertyAttribute] private double _colorCorrectionBlend = 0.25;
-    [ObservablePropertyAttribute] private double _globalReuseWeight = 4;
-    [ObservablePropertyAttribute] private double _localReuseWeight = 25;
-    [ObservablePropertyAttribute] private bool _collapseNearDuplicates;
-    [ObservablePropertyAttribute] private int _seed;
-    [ObservablePropertyAttribute] private TextTileMode _textMode = TextTileMode.Off;
-    [ObservablePropertyAttribute] private string _words = string.Empty;
-    [ObservablePropertyAttribute] private WriteableBitmap? _preview;
+    [ObservableProperty] private string? _targetPath;
+    [ObservableProperty] private string? _libraryPath;
+    [ObservableProperty] private int _tilesAcross = 60;
+    [ObservableProperty] private int _longestEdgePixels = 4000;
+    [ObservableProperty] private bool _printSize;
+    [ObservableProperty] private double _longestEdgeInches = 12;
+    [ObservableProperty] private double _dpi = 300;
+    [ObservableProperty] private bool _exportManifest;
+    [ObservableProperty] private double _colorCorrectionBlend = 0.25;
+    [ObservableProperty] private double _globalReuseWeight = 4;
+    [ObservableProperty] private double _localReuseWeight = 25;
+    [ObservableProperty] private bool _collapseNearDuplicates;
+    [ObservableProperty] private int _seed;
+    [ObservableProperty] private TextTileMode _textMode = TextTileMode.Off;
+    [ObservableProperty] private string _words = string.Empty;
+    [ObservableProperty] private WriteableBitmap? _preview;
 
-    [ObservablePropertyAttribute, NotifyPropertyChangedFor(nameof(CanExport))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanExport))]
     private PreviewOutcome? _outcome;
 
-    [ObservablePropertyAttribute] private string _status = Strings.ChooseTarget;
-    [ObservablePropertyAttribute] private Severity _statusSeverity;
-    [ObservablePropertyAttribute] private string _resolutionEstimate = string.Empty;
-    [ObservablePropertyAttribute] private string _targetWarning = string.Empty;
-    [ObservablePropertyAttribute] private bool _useTargetProxy;
-    [ObservablePropertyAttribute] private bool _busy;
-    [ObservablePropertyAttribute] private double _progress;
-    [ObservablePropertyAttribute] private string _progressLabel = string.Empty;
-    [ObservablePropertyAttribute] private string? _projectPath;
+    [ObservableProperty] private string _status = Strings.ChooseTarget;
+    [ObservableProperty] private Severity _statusSeverity;
+    [ObservableProperty] private string _resolutionEstimate = string.Empty;
+    [ObservableProperty] private string _targetWarning = string.Empty;
+    [ObservableProperty] private bool _useTargetProxy;
+    [ObservableProperty] private bool _busy;
+    [ObservableProperty] private double _progress;
+    [ObservableProperty] private string _progressLabel = string.Empty;
+    [ObservableProperty] private string? _projectPath;
 
     private CancellationTokenSource? _export;
     private int _running;
