@@ -296,7 +296,7 @@ public static class CommandLine
 
         private LibrarySettings Library(Project project)
         {
-            var library = project.Library with
+            return project.Library with
             {
                 FolderPath = LibraryPath ?? project.Library.FolderPath,
                 ThumbnailSize = ThumbnailSize ?? project.Library.ThumbnailSize,
@@ -304,12 +304,11 @@ public static class CommandLine
                 IncludeUndersizedImages = IncludeUndersized
                     || project.Library.IncludeUndersizedImages,
             };
-            return library;
         }
 
         private GridSettings Grid(Project project)
         {
-            var grid = project.Grid with
+            return project.Grid with
             {
                 DensityMode = TilesAcross is not null ? GridDensityMode.TilesAcrossWidth
                     : TileCount is not null ? GridDensityMode.ApproximateTileCount
@@ -317,7 +316,6 @@ public static class CommandLine
                 TilesAcross = TilesAcross ?? project.Grid.TilesAcross,
                 ApproximateTileCount = TileCount ?? project.Grid.ApproximateTileCount,
             };
-            return grid;
         }
 
         private MatchingSettings Matching(Project project)
@@ -379,7 +377,7 @@ public static class CommandLine
 
         private RenderSettings Render(Project project)
         {
-            var render = project.Render with
+            return project.Render with
             {
                 SizeMode = LongestEdge is not null ? OutputSizeMode.PixelEdge
                     : Inches is not null ? OutputSizeMode.PhysicalInches
@@ -393,7 +391,6 @@ public static class CommandLine
                     ?? project.Render.Format,
                 JpegQuality = JpegQuality ?? project.Render.JpegQuality,
             };
-            return render;
         }
     }
 }

@@ -190,9 +190,9 @@ public static class MosaicCommand
             return Failure;
         }
 
-        var decodes = ThumbnailExtractor.Identify(target);
+        var dimensions = ThumbnailExtractor.Identify(target);
         // An oversized target is only warned about, and the run goes on.
-        var tooBig = TargetLimits.Oversized(decodes);
+        var tooBig = TargetLimits.Oversized(dimensions);
         if (tooBig is not null)
         {
             error.WriteLine(string.Format(CultureInfo.CurrentCulture, Strings.TargetOversizedWarning, tooBig));
@@ -446,5 +446,5 @@ public static class MosaicCommand
         => options.Quiet ? null : new StepTicker<T>(error, label, read);
 
     private static string Version()
-        => $"magic-pmm {Product.VersionOf(typeof(MosaicCommand).Assembly)} - Magic Photo Mosaic Maker";
+        => $"{CommandLine.ProgramName} {Product.VersionOf(typeof(MosaicCommand).Assembly)} - Magic Photo Mosaic Maker";
 }
