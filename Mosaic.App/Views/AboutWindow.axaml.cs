@@ -17,7 +17,7 @@ public sealed partial class AboutWindow : Window
         if (OperatingSystem.IsMacOS())
             Heading.Margin = new Avalonia.Thickness(96, 0, 0, 0);
         // The version is formatted with the current culture.
-        VersionLine.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, Strings.VersionLabel, Mosaic.Core.Product.VersionOf(typeof(AboutWindow).Assembly));
+        VersionLine.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, Strings.VersionLabel, Product.VersionOf(typeof(AboutWindow).Assembly));
     }
 
     /// <summary>Raised when the user presses Accept on the first-run flavour of the window.</summary>

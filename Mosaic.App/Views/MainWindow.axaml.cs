@@ -4,6 +4,8 @@ using System.IO;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
+using Mosaic.App.ViewModels;
+using Mosaic.Core;
 
 namespace Mosaic.App.Views;
 
@@ -22,7 +24,7 @@ public sealed partial class MainWindow : Window
         AddHandler(DragDrop.DropEvent, OnDrop);
     }
 
-    private ViewModels.MosaicViewModel? Model => DataContext as ViewModels.MosaicViewModel;
+    private MosaicViewModel? Model => DataContext as MosaicViewModel;
 
     private void OnDragOver(object? sender, DragEventArgs e)
     {
@@ -33,7 +35,7 @@ public sealed partial class MainWindow : Window
 
     private void OnDrop(object? sender, DragEventArgs e)
     {
-        ViewModels.MosaicViewModel? model = Model;
+        MosaicViewModel? model = Model;
         if (model is null)
         {
             return;
@@ -49,7 +51,7 @@ public sealed partial class MainWindow : Window
                 model.LibraryPath = path;
             }
             else if (string.Equals(
-                Path.GetExtension(path), ".mosaic", StringComparison.OrdinalIgnoreCase))
+                Path.GetExtension(path), ProjectFile.Extension, StringComparison.OrdinalIgnoreCase))
             {
                 model.Open(path);
             }
@@ -63,7 +65,7 @@ public sealed partial class MainWindow : Window
     private static List<string> Paths(DragEventArgs e)
     {
         List<string> paths = new();
-        foreach (Avalonia.Platform.Storage.IStorageItem item in e.DataTransfer?.TryGetFiles() ?? Array.Empty<Avalonia.Platform.Storage.IStorageItem>())
+        foreach (IStorageItem item in e.DataTransfer?.TryGetFiles() ?? Array.Empty<IStorageItem>())
         {
             // Items without a local file-system path are skipped.
             if (item.TryGetLocalPath() is { } path)

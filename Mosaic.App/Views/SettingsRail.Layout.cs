@@ -90,7 +90,7 @@ public sealed partial class SettingsRail : UserControl
         section.Children.Add(RangeSlider(names, "TilesAcross", "TilesAcrossRange", "TilesAcross", 1));
 
         var sizeMode = new StackPanel { Orientation = Orientation.Horizontal };
-        // Both buttons share one group and bind to UsePrintSize and its negation, so checking one
+        // Both buttons share one group and bind to PrintSize and its negation, so checking one
         // clears the other and sets the flag.
         sizeMode.Children.Add(Segment(segment, "SizeMode", "!PrintSize", Strings.SizePixels, false));
         sizeMode.Children.Add(Segment(segment, "SizeMode", "PrintSize", Strings.SizePrint, true));

@@ -9,7 +9,7 @@ using Mosaic.App.ViewModels;
 namespace Mosaic.App.Views;
 
 /// <summary>
-/// The status strip (UX-SPEC.md §8.1, DESIGN.md §6). The mark convention is a shape paired with colour, so
+/// The status strip. The mark convention is a shape paired with colour, so
 /// the outcome reads without the colour.
 /// </summary>
 public sealed partial class StatusStrip : UserControl
@@ -47,8 +47,8 @@ public sealed partial class StatusStrip : UserControl
     {
         var severity = model.StatusSeverity;
         Mark.IsVisible = severity is not Severity.None;
-        Mark.Data = Mosaic.App.Theme.Marks.For(severity);
-        Mark.Stroke = Mosaic.App.Theme.Marks.Ink(severity, Side.Canvas);
+        Mark.Data = Marks.For(severity);
+        Mark.Stroke = Marks.Ink(severity, Side.Canvas);
 
         Stop.IsVisible = model.Busy;
         // Progress and Usage share a grid column, so exactly one of them is shown at a time.

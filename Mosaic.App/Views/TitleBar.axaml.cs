@@ -148,7 +148,7 @@ public sealed partial class TitleBar : UserControl
     /// <summary>The project file type, for open and save alike.</summary>
     private static FilePickerFileType ProjectFiles => new(Strings.FileTypeProject)
     {
-        Patterns = ["*.mosaic"],
+        Patterns = ["*" + ProjectFile.Extension],
     };
 
     /// <summary>The images the app writes, as a pick type.</summary>
